@@ -20,9 +20,9 @@ namespace GarriTia
     //   4. update version.ini and launch the game against the game server
     public class MainForm : Form
     {
-        const string BASE_URL = "https://dl.gameserver.example/update/";
+        static readonly string BASE_URL = System.Configuration.ConfigurationManager.AppSettings["BaseUrl"] ?? "https://dl.gameserver.example/update/";
         // Full client archive (~15GB).
-        const string FULL_CLIENT_URL = "https://dl.gameserver.example/L2_HF5_KR_Hunter.zip";
+        static readonly string FULL_CLIENT_URL = System.Configuration.ConfigurationManager.AppSettings["FullClientUrl"] ?? "https://dl.gameserver.example/L2_HF5_KR_Hunter.zip";
         const string FULL_CLIENT_NAME = "L2_HF5_KR_Hunter.zip";
         const string USER_AGENT = "GarriTia/1.0";
 
