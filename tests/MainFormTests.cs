@@ -85,11 +85,10 @@ public class MainFormTests
     static string Version(string client) { return File.ReadAllText(Path.Combine(client, "version.ini"), Encoding.Unicode); }
     static void SetVersion(string client, int v) { File.WriteAllText(Path.Combine(client, "version.ini"), v.ToString(), Encoding.Unicode); }
 
-    static string Publish(string name, int version)
+    static void Publish(string name, int version)
     {
         string server = Folder(name, "system/l2.exe", "exe", "system/b.dll", "new", "data/c.dat", "added");
         UpdateServer.Program.Publish(server, version.ToString(), Served);
-        return server;
     }
 
     [Fact]

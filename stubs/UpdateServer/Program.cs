@@ -49,7 +49,7 @@ namespace UpdateServer
             ZipFile.CreateFromDirectory(clientDir, full);
         }
 
-        public static HttpListener Serve(string root, int port)
+        public static void Serve(string root, int port)
         {
             root = Path.GetFullPath(root).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             HttpListener listener = new HttpListener();
@@ -64,7 +64,6 @@ namespace UpdateServer
                     ThreadPool.QueueUserWorkItem(delegate { Answer(ctx, root); });
                 }
             }) { IsBackground = true }.Start();
-            return listener;
         }
 
         static void Answer(HttpListenerContext ctx, string root)
