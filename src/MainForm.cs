@@ -102,7 +102,7 @@ namespace GarriTia
             note.SetBounds(20, 245, 520, 40);
             Controls.Add(note);
 
-            Load += delegate(object s, EventArgs e) { ThreadPool.QueueUserWorkItem(delegate { AutoDetect(); }); };
+            Shown += delegate(object s, EventArgs e) { ThreadPool.QueueUserWorkItem(delegate { AutoDetect(); }); };
         }
 
         void Ui(Action a)
@@ -113,7 +113,7 @@ namespace GarriTia
         void Status(string s)
         {
             Ui(delegate { lblStatus.Text = s; });
-            bar.Value = Math.Min(bar.Maximum, bar.Value);
+            Ui(delegate { bar.Value = Math.Min(bar.Maximum, bar.Value); });
         }
 
         void SetBar(int value, int max)

@@ -25,14 +25,29 @@ public class MainFormTests
         // the window's own thread touches no static member while this constructor runs
         ManualResetEvent ready = new ManualResetEvent(false);
         Control c = null;
-        Thread t = new Thread(delegate () { c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); });
+        Thread t = new Thread(delegate ()
+        {
+            // Mono's X11 driver opens the display first, before the rest of Windows Forms, and again when it fails to
+            MethodInfo open = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetMethod("GetInstance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            for (int i = 0; ; i++)
+                try { open.Invoke(null, null); break; }
+                catch (TargetInvocationException) when (i < 5) { }
+            // Mono paints on the thread that sets a control: a worker that touches one must fail, not spoil the window's painting
+            Control.CheckForIllegalCrossThreadCalls = true;
+            c = new Control(); c.CreateControl(); ready.Set(); Application.Run();
+        });
         t.IsBackground = true;
         t.Start();
-        ready.WaitOne();
+        if (!ready.WaitOne(60000)) throw new TimeoutException("the window's thread did not start");
         ui = c;
     }
 
-    static T OnUi<T>(Func<T> f) { return (T)ui.Invoke(f); }
+    static T OnUi<T>(Func<T> f)
+    {
+        IAsyncResult r = ui.BeginInvoke(f);
+        Assert.True(r.AsyncWaitHandle.WaitOne(60000), "the window's thread does not answer");
+        return (T)ui.EndInvoke(r);
+    }
 
     static T Field<T>(MainForm f, string name)
     {
