@@ -398,7 +398,14 @@ namespace GarriTia
                     string zip = Path.Combine(installDir, FULL_CLIENT_NAME);
                     DownloadFull(zip);
                     Status("압축 해제 중... (시간이 걸립니다)");
-                    ZipFile.ExtractToDirectory(zip, installDir);
+                    using (ZipArchive za = ZipFile.OpenRead(zip))
+                        foreach (ZipArchiveEntry en in za.Entries)
+                        {
+                            string p = Path.Combine(installDir, en.FullName);
+                            if (!IsUnder(installDir, p)) throw new IOException("압축 밖 경로: " + en.FullName);
+                            Directory.CreateDirectory(Path.GetDirectoryName(p));
+                            if (en.Name.Length > 0) en.ExtractToFile(p, true);
+                        }
                     File.Delete(zip);
                     Status("설치 완료. 최신 파일 확인 중...");
                     RunUpdate(installDir);
@@ -419,7 +426,15 @@ namespace GarriTia
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(FULL_CLIENT_URL);
             req.UserAgent = USER_AGENT;
             if (offset > 0) req.AddRange(offset);
-            using (HttpWebResponse resp2 = (HttpWebResponse)req.GetResponse())
+            HttpWebResponse resp2;
+            try { resp2 = (HttpWebResponse)req.GetResponse(); }
+            catch (WebException ex) when (ex.Response is HttpWebResponse && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+            {
+                ex.Response.Close();
+                return; // the partial file is already whole
+            }
+            if (resp2.StatusCode != HttpStatusCode.PartialContent) offset = 0; // the server sent the whole file again
+            using (resp2)
             using (FileStream fs = new FileStream(dest, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
             {
                 long total = resp2.ContentLength + offset;

@@ -200,9 +200,14 @@ public class MainFormTests
     public void FreshInstallDownloadsWholeClient()
     {
         Publish("server-fresh", 3);
-        MainForm f = FreshInstall(Folder("fresh"));
+        string dir = Folder("fresh");
+        MainForm f = FreshInstall(dir);
         Assert.True(Enabled(f, "btnStart"));
         Close(f);
+        // again over the installed files, with the whole zip left by an install whose extraction failed
+        File.WriteAllText(Path.Combine(dir, "system/b.dll"), "old");
+        File.Copy(Path.Combine(Served, UpdateServer.Program.FULL_CLIENT_NAME), Path.Combine(dir, UpdateServer.Program.FULL_CLIENT_NAME));
+        Close(FreshInstall(dir));
     }
 
     [Fact]

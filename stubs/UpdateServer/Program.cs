@@ -2,7 +2,7 @@
 // Usage: UpdateServer <client folder> <version> <output folder> <port>
 // Publishes the update tree of the client folder into the output folder (version.txt,
 // filelist.txt, zips/<path>.zip and the full client zip), then serves that folder as
-// plain files on 127.0.0.1:<port>, with "Range: bytes=N-" answered by 206.
+// plain files on 127.0.0.1:<port>, with "Range: bytes=N-" answered by 206, or by 416 past the end.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -78,8 +78,9 @@ namespace UpdateServer
                     string range = ctx.Request.Headers["Range"];
                     long from = 0;
                     if (range != null && range.StartsWith("bytes=") && range.EndsWith("-")
-                        && long.TryParse(range.Substring(6, range.Length - 7), out from) && from < fs.Length)
+                        && long.TryParse(range.Substring(6, range.Length - 7), out from))
                     {
+                        if (from >= fs.Length) { resp.StatusCode = 416; resp.AddHeader("Content-Range", "bytes */" + fs.Length); return; }
                         resp.StatusCode = 206;
                         resp.AddHeader("Content-Range", "bytes " + from + "-" + (fs.Length - 1) + "/" + fs.Length);
                         fs.Position = from;
