@@ -428,7 +428,7 @@ namespace GarriTia
             if (offset > 0) req.AddRange(offset);
             HttpWebResponse resp2;
             try { resp2 = (HttpWebResponse)req.GetResponse(); }
-            catch (WebException ex) when (ex.Response is HttpWebResponse && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 ex.Response.Close();
                 return; // the partial file is already whole
