@@ -426,22 +426,22 @@ namespace GarriTia
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(FULL_CLIENT_URL);
             req.UserAgent = USER_AGENT;
             if (offset > 0) req.AddRange(offset);
-            HttpWebResponse resp2;
-            try { resp2 = (HttpWebResponse)req.GetResponse(); }
+            HttpWebResponse resp;
+            try { resp = (HttpWebResponse)req.GetResponse(); }
             catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 ex.Response.Close();
                 return; // the partial file is already whole
             }
-            if (resp2.StatusCode != HttpStatusCode.PartialContent) offset = 0; // the server sent the whole file again
-            using (resp2)
+            if (resp.StatusCode != HttpStatusCode.PartialContent) offset = 0; // the server sent the whole file again
+            using (resp)
             using (FileStream fs = new FileStream(dest, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
             {
-                long total = resp2.ContentLength + offset;
+                long total = resp.ContentLength + offset;
                 byte[] buf = new byte[80 * 1024];
                 long got = offset;
                 int n;
-                using (Stream rs = resp2.GetResponseStream())
+                using (Stream rs = resp.GetResponseStream())
                 {
                     while ((n = rs.Read(buf, 0, buf.Length)) > 0)
                     {
