@@ -107,7 +107,7 @@ namespace GarriTia
 
         void Ui(Action a)
         {
-            if (InvokeRequired) BeginInvoke((Delegate)a); else a();
+            if (InvokeRequired) BeginInvoke(a); else a();
         }
 
         void Status(string s)
@@ -187,7 +187,7 @@ namespace GarriTia
         public static void Main()
         {
             // Ask for TLS 1.2 | 1.3, falling back to TLS 1.2 alone.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch
             {
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
