@@ -313,15 +313,14 @@ namespace GarriTia
             {
                 if (l.Trim().Length > 0) lines.Add(l);
             }
-            string[] all = lines.ToArray();
 
             string tmp = Path.Combine(dir, "_quatalor_tmp");
             if (Directory.Exists(tmp)) Directory.Delete(tmp, true);
             Directory.CreateDirectory(tmp);
 
-            int total = all.Length, done = 0, changed = 0, failed = 0;
+            int total = lines.Count, done = 0, changed = 0, failed = 0;
 
-            foreach (string raw in all)
+            foreach (string raw in lines)
             {
                 string[] f = raw.Split('\t');
                 if (f.Length < 2) { done++; continue; }
